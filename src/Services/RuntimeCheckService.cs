@@ -39,8 +39,8 @@ namespace FenroRio.Services
             report.WebView2Version = simulateMissingWebView2 ? null : DetectWebView2Version();
             report.WebView2Ok = !string.IsNullOrWhiteSpace(report.WebView2Version);
             report.WingetAvailable = IsWingetAvailable();
-            var device = PolyphonicMixerEngine.ListOutputDevices().FirstOrDefault(d => d.IsDefault)
-                ?? PolyphonicMixerEngine.ListOutputDevices().FirstOrDefault();
+            var devices = PolyphonicMixerEngine.ListOutputDevices();
+            var device = devices.FirstOrDefault(d => d.IsDefault) ?? devices.FirstOrDefault();
             report.AudioDeviceName = device?.Name;
             report.AudioDeviceOk = device != null;
             return report;
