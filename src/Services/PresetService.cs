@@ -1413,10 +1413,10 @@ namespace FenroRio.Services
 
                     if (switchLibrary != null)
                     {
-                        // allowReuse lets the library return an existing local switch in place of
+                        // allowReuseExisting lets the library return an existing local switch in place of
                         // a new copy. The result's Switch.Id and FileNameRemap then drive the
                         // reference rewrite.
-                        SwitchBundleInstallResult res = switchLibrary.ImportBundledSwitch(sw, soundsDict, allowReuse: true);
+                        SwitchBundleInstallResult res = switchLibrary.ImportBundledSwitch(sw, soundsDict, allowReuseExisting: true);
                         idRemap[importedId] = (res.Switch.Id, res.FileNameRemap);
                         // The remap is registered under the folder id and also under the Id inside
                         // switch.json when they differ, so references written either way are

@@ -329,7 +329,7 @@ namespace FenroRio.Services
         /// 读取音效原始字节数组。
         /// 优先从磁盘文件读，回退到内嵌资源。
         /// </summary>
-        public byte[] ReadSoundBytes(string soundRef, string presetDir)
+        public byte[] ReadSoundBytes(string soundRef, string presetDir = null)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
             var val = soundRef;
@@ -364,7 +364,7 @@ namespace FenroRio.Services
             return null;
         }
 
-        public AudioClip GetClip(string soundRef, string presetDir)
+        public AudioClip GetClip(string soundRef, string presetDir = null)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
 
