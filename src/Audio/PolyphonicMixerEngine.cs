@@ -109,7 +109,9 @@ namespace FenroRio.Audio
 
         public int Read(float[] buffer, int offset, int count)
         {
-            Array.Clear(buffer, offset, count);
+            // An element loop, not Array.Clear: NAudio's WaveBuffer hands in a byte[] viewed as
+            // float[], and Array.Clear on it would clear only a quarter of the samples.
+            for (int i = offset; i < offset + count; i++) buffer[i] = 0f;
             int frames = count / OutputChannels;
             lock (_sync)
             {

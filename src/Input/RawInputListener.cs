@@ -83,6 +83,13 @@ namespace FenroRio.Input
 
         public RawInputListener()
         {
+            // Message-only windows and Raw Input exist only on Windows; elsewhere the listener
+            // stays unregistered and only ProcessKeyboard is usable.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                LastRegistrationError = "Raw Input 仅在 Windows 上可用";
+                return;
+            }
             try
             {
                 _window = new MessageWindow(this);
