@@ -38,6 +38,8 @@ public sealed class MainForm : Form
         }
     };
 
+    private static readonly JsonSerializer CamelSerializer = JsonSerializer.Create(CamelJson);
+
     private const string ResourcePrefix = "FenroRio.wwwroot.";
     private const string VirtualHost = "app.fenrorio";
 
@@ -153,7 +155,7 @@ public sealed class MainForm : Form
             JObject p = msg["payload"] as JObject ?? new JObject();
             object? result = Dispatch(msg.Value<string>("type") ?? "", p);
             reply["ok"] = true;
-            reply["result"] = result == null ? JValue.CreateNull() : JToken.FromObject(result, JsonSerializer.Create(CamelJson));
+            reply["result"] = result == null ? JValue.CreateNull() : JToken.FromObject(result, CamelSerializer);
         }
         catch (Exception ex)
         {
@@ -301,12 +303,12 @@ public sealed class MainForm : Form
         return dialog.ShowDialog(this) == DialogResult.OK ? dialog.FileName : null;
     }
 
-    private void OnStateChanged() => Post(new JObject { ["type"] = "state", ["state"] = JToken.FromObject(BuildState(), JsonSerializer.Create(CamelJson)) });
+    private void OnStateChanged() => Post(new JObject { ["type"] = "state", ["state"] = JToken.FromObject(BuildState(), CamelSerializer) });
 
     private void OnPhysicalKey(string keyId, bool isDown) => Post(new JObject { ["type"] = "key", ["keyId"] = keyId, ["isDown"] = isDown });
 
     private void OnProgress(ProgressSnapshot snapshot, int newCredits) =>
-        Post(new JObject { ["type"] = "progress", ["progress"] = JToken.FromObject(snapshot, JsonSerializer.Create(CamelJson)), ["newCredits"] = newCredits });
+        Post(new JObject { ["type"] = "progress", ["progress"] = JToken.FromObject(snapshot, CamelSerializer), ["newCredits"] = newCredits });
 
     /// <summary>
     ///     控制器事件可能来自后台线程，统一切回 UI 线程再发给页面
