@@ -84,22 +84,13 @@ public static class KeyboardHardwareDetector
     public static DetectedKeyboardInfo DetectPrimaryKeyboard()
     {
         var names = ListKeyboardHandles().Select(NativeMethods.GetDeviceName).Where(n => !string.IsNullOrEmpty(n)).Cast<string>().ToList();
-        var result = new DetectedKeyboardInfo { AllDevices = names };
-        foreach (string name in names)
+        var info = names.Select(FromName).FirstOrDefault(i => i.Confidence != "fallback") ?? new DetectedKeyboardInfo();
+        if (info.Confidence == "fallback" && names.Count > 0)
         {
-            var info = FromName(name);
-            if (info.Confidence != "fallback")
-            {
-                info.AllDevices = names;
-                return info;
-            }
+            info.DeviceName = DisplayName(names[0]);
         }
-
-        if (names.Count > 0)
-        {
-            result.DeviceName = DisplayName(names[0]);
-        }
-        return result;
+        info.AllDevices = names;
+        return info;
     }
 
     /// <summary>
