@@ -27,13 +27,19 @@ public class ProgramModesTests
         return process.ExitCode;
     }
 
+    /// <summary>Runs one headless mode and returns its exit code with the report it wrote.</summary>
+    private static (int Code, string Report) RunMode(string args, string reportName)
+    {
+        string report = Path.Combine(ExeDir, reportName);
+        File.Delete(report);
+        int code = RunExe(args);
+        return (code, File.ReadAllText(report));
+    }
+
     [Fact]
     public void SelfTest_ExitCodeMatchesReport()
     {
-        string report = Path.Combine(ExeDir, "selftest_report.txt");
-        File.Delete(report);
-        int code = RunExe("--self-test");
-        string text = File.ReadAllText(report);
+        var (code, text) = RunMode("--self-test", "selftest_report.txt");
         Assert.StartsWith("[PASS] OS built-in .NET Framework", text);
         if (string.IsNullOrEmpty(Services.RuntimeCheckService.DetectWebView2Version()))
         {
@@ -50,10 +56,7 @@ public class ProgramModesTests
     [Fact]
     public void CheckRuntime_WritesReportAndExitsByWebView2()
     {
-        string report = Path.Combine(ExeDir, "runtime_report.txt");
-        File.Delete(report);
-        int code = RunExe("--check-runtime");
-        string text = File.ReadAllText(report);
+        var (code, text) = RunMode("--check-runtime", "runtime_report.txt");
         bool webView2 = !string.IsNullOrEmpty(Services.RuntimeCheckService.DetectWebView2Version());
         Assert.Equal(webView2 ? 0 : 2, code);
         Assert.Contains(webView2 ? "(Ok=True)" : "WebView2=MISSING (Ok=False)", text);
