@@ -642,7 +642,10 @@ public sealed class TrayAppContext : ApplicationContext
         _trayMenu?.Dispose();
         _enabledIcon?.Dispose();
         _mutedIcon?.Dispose();
-        _ipcWindow?.Dispose();
+        // Mono's X11 driver throws when it destroys the handle of a NativeWindow that is not a
+        // control; the window is then left to process exit, and the message loop still ends.
+        try { _ipcWindow?.Dispose(); }
+        catch (InvalidCastException) { }
 
         _controller?.Dispose();
 
