@@ -11,6 +11,7 @@ using Xunit;
 
 namespace FenroRio.Tests;
 
+[Collection("Data folder")]
 public class MainFormTests
 {
     [Fact]
