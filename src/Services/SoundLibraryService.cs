@@ -232,9 +232,10 @@ namespace FenroRio.Services
             {
                 var rel = val.Substring("builtin:".Length).Replace('/', Path.DirectorySeparatorChar);
                 // Both paths are normalized before the prefix test so '..' segments are collapsed
-                // first; a result outside the built-in folder yields null.
+                // first; the root ends in a separator, so a result outside the built-in folder,
+                // including a sibling folder whose name starts the same, yields null.
                 var disk = Path.GetFullPath(Path.Combine(BuiltInSoundsDir, rel));
-                var root = Path.GetFullPath(BuiltInSoundsDir);
+                var root = Path.GetFullPath(BuiltInSoundsDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!disk.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 {
                     // 路径遍历攻击：禁止读取内置目录之外的文件
@@ -276,12 +277,14 @@ namespace FenroRio.Services
                 var packId = rest.Substring(0, slash);
                 var refName = rest.Substring(slash + 1);
                 
-                // 锁定在 Switches 定制包根目录下，切断任何外部路径遍历可能
-                var root = Path.GetFullPath(CustomSwitchesRootDir);
+                // 锁定在该定制包的 sounds 目录下，切断任何外部路径遍历可能
+                var root = Path.GetFullPath(CustomSwitchesRootDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var packSounds = Path.GetFullPath(Path.Combine(root, packId, "sounds")) + Path.DirectorySeparatorChar;
                 // For 'switch:mypack/click.wav' this is {root}/mypack/sounds/click.wav; the
-                // remainder may hold further slashes for subfolders.
-                var disk = Path.GetFullPath(Path.Combine(root, packId, "sounds", refName));
-                if (!disk.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                // remainder may hold further slashes for subfolders, but may not leave that
+                // sounds folder.
+                var disk = Path.GetFullPath(Path.Combine(packSounds, refName));
+                if (!packSounds.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !disk.StartsWith(packSounds, StringComparison.OrdinalIgnoreCase))
                 {
                     return null;
                 }
@@ -300,7 +303,7 @@ namespace FenroRio.Services
                 // relative to presetDir.
                 var rel = val.Replace('/', Path.DirectorySeparatorChar);
                 var disk = Path.GetFullPath(Path.Combine(presetDir, rel));
-                var root = Path.GetFullPath(presetDir);
+                var root = Path.GetFullPath(presetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!disk.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 {
                     // 路径遍历攻击：禁止越出预设目录

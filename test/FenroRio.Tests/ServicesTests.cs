@@ -1,5 +1,5 @@
 /*
- * Settings persistence and ZIP package classification.
+ * Settings persistence, ZIP package classification and sound references kept inside their folders.
  */
 using System;
 using System.IO;
@@ -43,6 +43,33 @@ public sealed class ServicesTests : IDisposable
         var current = new SettingsService(_dir).Current;
         Assert.True(current.Enabled);
         Assert.Equal("builtin-mix-classic4", current.ActivePresetId);
+    }
+
+    private string Touch(params string[] parts)
+    {
+        string path = Path.Combine(_dir, Path.Combine(parts));
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "x");
+        return path;
+    }
+
+    [Fact]
+    public void SoundRefs_ResolveOnlyInsideTheirOwnFolder()
+    {
+        var sounds = new SoundLibraryService(_dir, Path.Combine(_dir, "switches"));
+        string presetDir = Path.Combine(_dir, "presets", "p1");
+        Assert.Equal(Touch("presets", "p1", "a.wav"), sounds.ResolveFilePath("a.wav", presetDir));
+        Touch("presets", "p1-old", "a.wav");
+        Assert.Null(sounds.ResolveFilePath("../p1-old/a.wav", presetDir));
+
+        Assert.Equal(Touch("switches", "mine", "sounds", "a.wav"), sounds.ResolveFilePath("switch:mine/a.wav", null!));
+        Touch("switches_old", "a.wav");
+        Touch("switches", "other", "sounds", "b.wav");
+        Assert.Null(sounds.ResolveFilePath("switch:mine/../../../switches_old/a.wav", null!));
+        Assert.Null(sounds.ResolveFilePath("switch:mine/../../other/sounds/b.wav", null!));
+
+        Touch("Assets", "Sounds2", "a.wav");
+        Assert.Null(sounds.ResolveFilePath("builtin:../Sounds2/a.wav", null!));
     }
 
     private string Zip(string name, params string[] entries)
