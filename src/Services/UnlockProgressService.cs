@@ -136,6 +136,11 @@ namespace FenroRio.Services
         /// </summary>
         private int _unflushedCount;
         private DateTime _lastFlushUtc = DateTime.UtcNow;
+        /// <summary>
+        /// Set when progress.json exists but could not be read; the next write first copies it to
+        /// progress.json.bak, so the credits it holds are never overwritten.
+        /// </summary>
+        private bool _keepUnreadableFile;
 
         public string ProgressPath => _progressPath;
 
@@ -209,10 +214,12 @@ namespace FenroRio.Services
                 }
                 catch
                 {
+                    _keepUnreadableFile = File.Exists(_progressPath);
                 }
 
                 // Reached when the file is missing, reads as null or throws; the current state is
-                // written, which on a first run is the starters with zero counters.
+                // written, which on a first run is the starters with zero counters. A file that
+                // threw is copied aside first, and while that copy fails nothing is written.
                 SaveLocked();
             }
         }
@@ -251,6 +258,12 @@ namespace FenroRio.Services
         {
             try
             {
+                if (_keepUnreadableFile)
+                {
+                    File.Copy(_progressPath, _progressPath + ".bak", true);
+                    _keepUnreadableFile = false;
+                }
+
                 var data = new ProgressData
                 {
                     TotalTypedKeystrokes = _totalTypedKeystrokes,

@@ -1,5 +1,6 @@
 /*
- * Settings persistence, ZIP package classification and sound references kept inside their folders.
+ * Settings persistence, ZIP package classification, sound references kept inside their folders and
+ * an unreadable progress file kept aside.
  */
 using System;
 using System.IO;
@@ -70,6 +71,17 @@ public sealed class ServicesTests : IDisposable
 
         Touch("Assets", "Sounds2", "a.wav");
         Assert.Null(sounds.ResolveFilePath("builtin:../Sounds2/a.wav", null!));
+    }
+
+    [Fact]
+    public void Progress_UnreadableFileIsKeptBeforeItIsReplaced()
+    {
+        Directory.CreateDirectory(_dir);
+        string partial = "{\"totalTypedKeystrokes\": 5000, \"earnedUnlockCredits\": 3, \"avail";
+        File.WriteAllText(Path.Combine(_dir, "progress.json"), partial);
+        new UnlockProgressService(_dir);
+        Assert.Equal(partial, File.ReadAllText(Path.Combine(_dir, "progress.json.bak")));
+        Assert.Contains("\"totalTypedKeystrokes\": 0", File.ReadAllText(Path.Combine(_dir, "progress.json")));
     }
 
     private string Zip(string name, params string[] entries)
