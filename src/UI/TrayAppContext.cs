@@ -57,6 +57,10 @@ public sealed class TrayAppContext : ApplicationContext
     private bool _webView2Available;
     private bool _uipiNoticeShown;
     /// <summary>
+    /// Bold font of the menu's first item, made on the first open and reused by every rebuild.
+    /// </summary>
+    private Font? _boldMenuFont;
+    /// <summary>
     /// Only created when the process is not elevated; otherwise it stays null.
     /// </summary>
     private readonly System.Windows.Forms.Timer? _uipiCheckTimer;
@@ -235,12 +239,13 @@ public sealed class TrayAppContext : ApplicationContext
     private void RebuildTrayMenu()
     {
         // The menu is rebuilt from scratch on every open, so checks, labels and lock states always
-        // reflect current controller state.
-        _trayMenu!.Items.Clear();
+        // reflect current controller state. The previous items are disposed, not only removed.
+        foreach (ToolStripItem oldItem in _trayMenu!.Items.Cast<ToolStripItem>().ToArray()) oldItem.Dispose();
+        _trayMenu.Items.Clear();
 
         var openMainItem = new ToolStripMenuItem("打开 哒哒键音 键盘窗口")
         {
-            Font = new Font(_trayMenu.Font, FontStyle.Bold)
+            Font = _boldMenuFont ??= new Font(_trayMenu.Font, FontStyle.Bold)
         };
         openMainItem.Click += (_, _) => ShowOrActivateMainWindow();
         _trayMenu.Items.Add(openMainItem);
