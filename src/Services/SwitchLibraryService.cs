@@ -366,16 +366,16 @@ namespace FenroRio.Services
             return sw.Clone();
         }
 
-        /// <summary>删除自定义 Pack（不破坏内置）。</summary>
+        /// <summary>删除自定义 Pack（不破坏内置）；文件夹删不掉时保留该 Pack 并返回 false。</summary>
         public bool DeleteCustomSwitch(string switchId)
         {
             if (string.IsNullOrWhiteSpace(switchId)) return false;
             if (_builtIns.ContainsKey(switchId)) return false;
-            if (!_customs.Remove(switchId)) return false;
+            if (!_customs.TryGetValue(switchId, out var removed) || !_customs.Remove(switchId)) return false;
             var dir = GetSwitchDir(switchId);
             if (Directory.Exists(dir))
             {
-                try { Directory.Delete(dir, true); } catch { }
+                try { Directory.Delete(dir, true); } catch { _customs[switchId] = removed; return false; }
             }
             return true;
         }
