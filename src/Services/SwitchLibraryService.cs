@@ -371,7 +371,8 @@ namespace FenroRio.Services
         {
             if (string.IsNullOrWhiteSpace(switchId)) return false;
             if (_builtIns.ContainsKey(switchId)) return false;
-            if (!_customs.TryGetValue(switchId, out var removed) || !_customs.Remove(switchId)) return false;
+            if (!_customs.TryGetValue(switchId, out var removed)) return false;
+            _customs.Remove(switchId);
             var dir = GetSwitchDir(switchId);
             if (Directory.Exists(dir))
             {
