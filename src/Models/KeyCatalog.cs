@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FenroRio.Models;
 
 namespace FenroRio.Models;
 

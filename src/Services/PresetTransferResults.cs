@@ -4,8 +4,6 @@
  */
 using FenroRio.Models;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace FenroRio.Services
 {

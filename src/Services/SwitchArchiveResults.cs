@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using FenroRio.Audio;
 using FenroRio.Models;
 
 namespace FenroRio.Services
