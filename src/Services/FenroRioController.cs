@@ -335,7 +335,7 @@ namespace FenroRio.Services
                 return;
             }
 
-            // v2.0 核心：敲击音变体随机化（仅对内置素材生效）
+            // 敲击音变体随机化（仅对内置素材生效）
             // 当轴音开启 Humanize（拟真化）且引用的是内置 _1.wav 素材时，直接生成随机变体文件名，不枚举目录。
             string resolvedSoundRef = soundRef;
             // Only "_1.wav" built-in references are varied: the last six characters are replaced,
@@ -448,7 +448,7 @@ namespace FenroRio.Services
         }
 
         // --------------------------------------------------------------------
-        // v2.0 解锁与扣费核心逻辑
+        // 解锁与扣费核心逻辑
         public bool IsPresetUnlocked(PresetConfig preset)
         {
             if (!preset.IsBuiltIn)
@@ -737,7 +737,7 @@ namespace FenroRio.Services
                 return;
             }
 
-            // v2.0 核心：轴体试听变体随机化（仅对内置素材生效）
+            // 轴体试听变体随机化（仅对内置素材生效）
             string resolvedSoundRef = soundRef;
             if (resolvedSoundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase) &&
                 resolvedSoundRef.EndsWith("_1.wav", StringComparison.OrdinalIgnoreCase))

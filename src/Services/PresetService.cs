@@ -957,7 +957,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.0.14: 把全键盘切成 4 个功能区（字母区 / 大键区 / 功能/数字 / 导航/小键盘），
+        /// 把全键盘切成 4 个功能区（字母区 / 大键区 / 功能/数字 / 导航/小键盘），
         /// 把每个区独立的 Down 与 Up 出声组合分别统计出来，让预览卡片直观显示
         /// "字母区用麻将打 + 抬键雨滴 ｜ 大键区用黑轴 + 抬键黑轴 ｜ ..." 这种混搭细节。
         /// </summary>
@@ -1086,7 +1086,7 @@ namespace FenroRio.Services
             return outList;
         }
 
-        /// <summary>v1.0.5 ZIP 包角色判定。预设包必须含 preset.json；随行轴体包必须含 switch.json；都不含则为 Unknown。</summary>
+        /// <summary>ZIP 包角色判定。预设包必须含 preset.json；随行轴体包必须含 switch.json；都不含则为 Unknown。</summary>
         public static ZipPackageKind DetectZipPackageKind(string zipPath)
         {
             // A missing file, an unreadable archive or any exception gives Unknown.
@@ -1112,9 +1112,9 @@ namespace FenroRio.Services
             return ZipPackageKind.Unknown;
         }
 
-        // ------------------------------------------------------------------ v1.0.3 请求 1·5：预设整包 ZIP 导出 / 导入
+        // ------------------------------------------------------------------ 预设整包 ZIP 导出 / 导入
         /// <summary>
-        /// v1.0.3 请求 5：把整个预设目录（含引用的自定义 WAV）打包成单个可分发的 .zip。
+        /// 把整个预设目录（含引用的自定义 WAV）打包成单个可分发的 .zip。
         /// ZIP 根目录即预设文件夹内容：preset.json + sounds/*.wav（相对路径）。
         /// 自定义 WAV 只复制"被方案引用且存在于预设 sounds 目录"的文件。
         /// </summary>
@@ -1128,8 +1128,8 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.1.12 请求 3：导出"当前方案的工作副本"——预览时临时调整的音量/试听也会一并打包，
-        /// 而不是上次保存的版本。v1.0.12 修复的是保存方案；此前修复导出时仍读取已落盘旧文件。
+        /// 导出"当前方案的工作副本"——预览时临时调整的音量/试听也会一并打包，
+        /// 而不是上次保存的版本。
         /// </summary>
         public PresetExportResult ExportPresetToZip(PresetConfig preset, string srcDir, string zipOutputPath, SwitchLibraryService switchLibrary = null)
         {
@@ -1206,7 +1206,7 @@ namespace FenroRio.Services
                     var e = zip.CreateEntry(kv.Key, CompressionLevel.Optimal);
                     using (Stream os = e.Open()) { os.Write(kv.Value, 0, kv.Value.Length); soundCount++; }
                 }
-                // v1.0.14: 收录每套随引用的 WAV 文件及其 switch.json
+                // 收录每套随引用的 WAV 文件及其 switch.json
                 foreach (PreparedSwitchArchive added in bundledSwitches.Values)
                 {
                     // Each bundled switch goes under switches/<safe id>/, with its switch.json and
@@ -1229,7 +1229,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.0.3 请求 5：从 ZIP 中导入预设（生成新方案 ID 防冲突，自定义语音写入新预设目录）。
+        /// 从 ZIP 中导入预设（生成新方案 ID 防冲突，自定义语音写入新预设目录）。
         /// </summary>
         public PresetConfig ImportPresetFromZip(string zipPath)
         {
@@ -1239,7 +1239,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.0.14：把预设 ZIP 中隐含的随行 switch 包解出并合并到本地 switch 库。
+        /// 把预设 ZIP 中隐含的随行 switch 包解出并合并到本地 switch 库。
         /// 已存在的同指纹 switch 直接复用（避免向 switch 库灌垃圾）。
         /// 预设中的 switch: 引用会按重映射替换为本地轴体 ID 与文件名。
         /// 若未传入 switchLibrary（旧版流程），随行轴体音频直接写入预设 sounds 目录。
@@ -1587,7 +1587,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.0.12: 基于一份"内存中的工作副本"另存为新方案，并把当前处于试听态的
+        /// 基于一份"内存中的工作副本"另存为新方案，并把当前处于试听态的
         /// KeyOverride（哪怕未点按"保存"）一并搬过去。让用户可以安全地实验音色，
         /// 满意后直接通过"另存为"沉淀下来，而绝不动用任何内置方案。
         /// </summary>
@@ -1608,7 +1608,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.0.12: 仅改"显示名"（可选同步 Description），绝不触碰内置方案。
+        /// 仅改"显示名"（可选同步 Description），绝不触碰内置方案。
         /// 用于把"保存方案"拆成"轻量命名"，避免误把当前创意覆盖到错的对象上。
         /// </summary>
         public PresetConfig RenamePreset(string presetId, string newName, string description = null)
@@ -1666,7 +1666,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// v1.1.12 请求 2：往指定方案的 <c>sounds/</c> 目录导入一条自定义 WAV，返回要写进方案 JSON 的引用路径。
+        /// 往指定方案的 <c>sounds/</c> 目录导入一条自定义 WAV，返回要写进方案 JSON 的引用路径。
         /// 校验为真实 WAV，按 SHA256(10 hex)+原文件名 落盘；已存在同哈希同名文件则复用不覆盖。
         /// </summary>
         public string ImportWavIntoPreset(string presetId, string sourceWavPath)

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 namespace FenroRio.Services
 {
     /// <summary>
-    /// 轴体音色 Pack 管理服务（V1.1）：
+    /// 轴体音色 Pack 管理服务：
     /// - 内置 Pack：硬编码 ~40 个预设轴体（青轴/茶轴/红轴/黑轴/银轴/翡翠轴/麻将/石子音/雨滴/青瓷/静音/圣熊猫/Model M 等）。
     /// - 自定义 Pack：用户从已解锁的音色 或 本地 WAV 创建，持久化到 data/switches/{id}/switch.json + sounds/。
     /// - 自定义 Pack 可导出为一个 .kcswitch（ZIP 容器）供分享，导入时做 Pack 级去重（相同内容复用同一 switchId）。
@@ -98,7 +98,7 @@ namespace FenroRio.Services
             Add("kalimba", "卡林巴 · 拇指八音", "卡林巴", "special", "木箱弹片 · 治愈系泛音八音盒", "#c084fc", "#581c87");
             Add("chiptune", "像素芯片 · 8-Bit 掌机", "像素音", "special", "复古掌机 · 方波脉冲 + 金币回车", "#f43f5e", "#881337");
 
-            // V1.2 轴体扩充（客制化/改装轴风格）
+            // 轴体扩充（客制化/改装轴风格）
             Add("milk_yellow", "奶黄轴 · 闷响石子", "奶黄轴", "linear", "乳壳经典 · 圆润闷响石子客制化", "#facc15", "#a16207");
             Add("oil_king", "黑金油王 · 深沉低炮", "黑金油", "linear", "全尼龙厚润 · 深沉低音炮触底", "#334155", "#0f172a");
             Add("cream", "冰淇淋 · 全POM脆滑", "冰淇淋", "linear", "全POM材质 · 干爽磨砂长音柱脆滑", "#fef08a", "#b45309");
@@ -117,7 +117,7 @@ namespace FenroRio.Services
             Add("ivory", "象牙白 · 厚PBT沉韵", "象牙白", "linear", "加厚PBT+FR4 · 温润厚实象牙声", "#e7e5e4", "#57534e");
             Add("obsidian_lin", "黑曜石 · 脆硬HIFI", "黑曜石", "linear", "高硬POK+碳定 · 清脆果断石子音", "#64748b", "#1e293b");
 
-            // V1.3 段落（Tactile）扩充
+            // 段落（Tactile）扩充
             Add("boba_u4t", "U4T 奶茶 · 提前大段", "U4T", "tactile", "Thocky大段落 · 浑厚圆润强回弹", "#d6b88d", "#785c3a");
             Add("boba_u4", "U4 静音茶 · 消音段落", "静音茶", "tactile", "静音大段落 · 明显肉感却极安静", "#e2e8f0", "#64748b");
             Add("zealios", "紫罗兰 V2 · 水晶强段", "紫轴V2", "tactile", "透明PC强段 · 锐利玻璃感回弹", "#9333ea", "#3b0764");
@@ -130,7 +130,7 @@ namespace FenroRio.Services
             Add("blueberry", "蓝莓轴 · 双阶长段", "蓝莓轴", "tactile", "全POM双阶 · 沉厚粘韧双峰段落", "#2563eb", "#1e3a8a");
             Add("sunflower", "向日葵 · POM脆段", "向日葵", "tactile", "POM壳T1 · 中频清晰干脆不拖沓", "#eab308", "#713f12");
 
-            // V1.4 特色（Special）扩充
+            // 特色（Special）扩充
             Add("gong", "铜锣戏韵 · 金石清鸣", "小铜锣", "special", "指尖小铜锣 · 短促金石清鸣余韵", "#f59e0b", "#78350f");
             Add("rainstick", "雨棍沙铃 · 颗粒潮汐", "沙铃音", "special", "木筒沙铃 · 细腻颗粒潮汐ASMR", "#14b8a6", "#134e4a");
         }
@@ -205,7 +205,7 @@ namespace FenroRio.Services
                 case "jade": return 26;
                 case "holypanda": return 27;
                 case "buckling": return 28;
-                // V1.3 段落/Tactile 扩充
+                // 段落/Tactile 扩充
                 case "boba_u4t": return 29;
                 case "boba_u4": return 30;
                 case "zealios": return 31;
