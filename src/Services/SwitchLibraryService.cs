@@ -15,7 +15,7 @@ namespace FenroRio.Services
     /// 轴体音色 Pack 管理服务：
     /// - 内置 Pack：硬编码 ~40 个预设轴体（青轴/茶轴/红轴/黑轴/银轴/翡翠轴/麻将/石子音/雨滴/青瓷/静音/圣熊猫/Model M 等）。
     /// - 自定义 Pack：用户从已解锁的音色 或 本地 WAV 创建，持久化到 data/switches/{id}/switch.json + sounds/。
-    /// - 自定义 Pack 可导出为一个 .kcswitch（ZIP 容器）供分享，导入时做 Pack 级去重（相同内容复用同一 switchId）。
+    /// - 自定义 Pack 可导出为一个 .zip 压缩包供分享，导入时做 Pack 级去重（相同内容复用同一 switchId）。
     /// </summary>
     public sealed class SwitchLibraryService
     {
@@ -383,7 +383,7 @@ namespace FenroRio.Services
 
         #endregion
 
-        #region 轴体音色包（.kcswitch）导出 / 导入（音色分享）
+        #region 轴体音色包（.zip）导出 / 导入（音色分享）
 
         /// <summary>
         /// 把一个自定义 Pack 及其 WAV 资源按 Pack 级规范化后返回（内部使用）。
@@ -467,7 +467,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// 把指定自定义 Pack 导出为 .kcswitch 文件（ZIP 容器）。
+        /// 把指定自定义 Pack 导出为 .zip 压缩包。
         /// 结构：根目录包含 switch.json，sounds/ 目录下所有被引用到的 WAV（Pack 级去重）。
         /// 返回导出的 WAV 文件数量。
         /// </summary>
@@ -503,8 +503,8 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// 导入 .kcswitch 文件：校验 switch.json 与引用的 WAV，把它转换为一个"自定义 Pack"落盘。
-        /// - ID 冲突且完全相同 → 直接复用现有 Pack（返回 reusedExisting=true）；
+        /// 导入 .zip 轴体压缩包：校验 switch.json 与引用的 WAV，把它转换为一个"自定义 Pack"落盘。
+        /// - ID 冲突且完全相同 → 直接复用现有 Pack（返回 WasReused=true）；
         /// - ID 冲突但内容不同 → 另起新 ID，保证真正合并/区分；
         /// - ID 无冲突 → 直接登记。
         /// </summary>
@@ -568,7 +568,7 @@ namespace FenroRio.Services
         }
 
         /// <summary>
-        /// 使用已解析的轴体配置 + WAV 字典直接登记为自定义 Pack（给 .kcswitch 包与音色包共用）。
+        /// 使用已解析的轴体配置 + WAV 字典直接登记为自定义 Pack（给 .zip 轴体包与音色包共用）。
         /// 若 ID 冲突且内容相同则复用。
         /// </summary>
         public SwitchBundleInstallResult ImportBundledSwitch(SwitchPackConfig incoming, Dictionary<string, byte[]> wavFilesByName, bool allowReuseExisting = true)
