@@ -226,11 +226,10 @@ namespace FenroRio.Services
         {
             // Null or blank references resolve to null rather than throwing.
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
-            var val = soundRef;
 
-            if (val.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
+            if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
             {
-                var rel = val.Substring("builtin:".Length).Replace('/', Path.DirectorySeparatorChar);
+                var rel = soundRef.Substring("builtin:".Length).Replace('/', Path.DirectorySeparatorChar);
                 // Both paths are normalized before the prefix test so '..' segments are collapsed
                 // first; the root ends in a separator, so a result outside the built-in folder,
                 // including a sibling folder whose name starts the same, yields null.
@@ -265,11 +264,11 @@ namespace FenroRio.Services
             }
 
             // 新格式："switch:{定制包名}/{声音文件相对路径}" （并向下兼容："switch:{包名}/{声音文件名}"）
-            if (val.StartsWith("switch:", StringComparison.OrdinalIgnoreCase))
+            if (soundRef.StartsWith("switch:", StringComparison.OrdinalIgnoreCase))
             {
                 // Without a configured pack root no switch: reference can resolve.
                 if (string.IsNullOrWhiteSpace(CustomSwitchesRootDir)) return null;
-                var rest = val.Substring("switch:".Length).Replace('\\', '/');
+                var rest = soundRef.Substring("switch:".Length).Replace('\\', '/');
                 var slash = rest.IndexOf('/');
                 // Requires a non-empty pack ID and a non-empty remainder, so 'switch:/a.wav' and
                 // 'switch:pack/' both return null.
@@ -301,7 +300,7 @@ namespace FenroRio.Services
             {
                 // Any other reference, including one with an unknown scheme, is treated as a path
                 // relative to presetDir.
-                var rel = val.Replace('/', Path.DirectorySeparatorChar);
+                var rel = soundRef.Replace('/', Path.DirectorySeparatorChar);
                 var disk = Path.GetFullPath(Path.Combine(presetDir, rel));
                 var root = Path.GetFullPath(presetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!disk.StartsWith(root, StringComparison.OrdinalIgnoreCase))
@@ -320,12 +319,11 @@ namespace FenroRio.Services
         public bool SoundExists(string soundRef, string presetDir)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return false;
-            var val = soundRef;
             // The embedded lookup comes first so built-in sounds count as present even when no
             // Assets/Sounds folder exists on disk.
-            if (val.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase) && ResolveEmbeddedResourceName(val) != null)
+            if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase) && ResolveEmbeddedResourceName(soundRef) != null)
                 return true;
-            return ResolveFilePath(val, presetDir) != null;
+            return ResolveFilePath(soundRef, presetDir) != null;
         }
 
         /// <summary>
@@ -335,17 +333,16 @@ namespace FenroRio.Services
         public byte[] ReadSoundBytes(string soundRef, string presetDir = null)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
-            var val = soundRef;
 
             // 1. 先试磁盘文件
-            var filePath = ResolveFilePath(val, presetDir);
+            var filePath = ResolveFilePath(soundRef, presetDir);
             // Disk copies win over embedded ones here, the reverse of GetClip's order; errors from
             // File.ReadAllBytes are not caught and reach the caller.
             if (filePath != null && File.Exists(filePath))
                 return File.ReadAllBytes(filePath);
 
             // 2. 回退内嵌资源
-            var resName = ResolveEmbeddedResourceName(val);
+            var resName = ResolveEmbeddedResourceName(soundRef);
             if (resName != null)
             {
                 using (var stream = _assembly.GetManifestResourceStream(resName))
@@ -371,14 +368,12 @@ namespace FenroRio.Services
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
 
-            var val = soundRef;
-
             // 优先解析嵌入资源 (不落磁盘)
-            if (val.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
+            if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
             {
                 // Embedded resources are decoded straight from the manifest stream and take
                 // priority over a disk file for the same reference.
-                var resName = ResolveEmbeddedResourceName(val);
+                var resName = ResolveEmbeddedResourceName(soundRef);
                 if (resName != null)
                 {
                     var cacheKey = "res:" + resName;
@@ -404,7 +399,7 @@ namespace FenroRio.Services
             }
 
             // 兼容旧路径解析后的磁盘文件
-            var filePath = ResolveFilePath(val, presetDir);
+            var filePath = ResolveFilePath(soundRef, presetDir);
             // For builtin: references this point is reached only when no embedded resource was
             // indexed or loading it failed.
             if (filePath == null) return null;
@@ -431,19 +426,18 @@ namespace FenroRio.Services
         {
             // The case-insensitive set means a reference repeated across keys is loaded once.
             var refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            void add(string r)
+            void add(string soundRef)
             {
-                if (string.IsNullOrWhiteSpace(r)) return;
-                var val = r;
-                refs.Add(val);
+                if (string.IsNullOrWhiteSpace(soundRef)) return;
+                refs.Add(soundRef);
                 
                 // 如果是内置音频 normal_down_1.wav / normal_up_1.wav，自动将变体 2/3 纳入预加载缓存！
-                if (val.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase) && val.EndsWith("_1.wav", StringComparison.OrdinalIgnoreCase))
+                if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase) && soundRef.EndsWith("_1.wav", StringComparison.OrdinalIgnoreCase))
                 {
                     // 'builtin:red/normal_down_1.wav' gives the base 'builtin:red/normal_down' and
                     // adds the _2 and _3 names; legacy names without _1 add no variants, and
                     // variants that don't exist just load as null.
-                    var baseName = val.Substring(0, val.Length - "_1.wav".Length);
+                    var baseName = soundRef.Substring(0, soundRef.Length - "_1.wav".Length);
                     refs.Add(baseName + "_2.wav");
                     refs.Add(baseName + "_3.wav");
                 }
