@@ -1044,21 +1044,20 @@ namespace FenroRio.Services
         private static string ExtractPackId(string soundRef)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return "brown";
-            string trimmed = soundRef;
-            if (trimmed.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
+            if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase))
             {
-                int builtinSlash = trimmed.IndexOf('/');
+                int builtinSlash = soundRef.IndexOf('/');
                 // 8 is the length of "builtin:". Requiring the slash beyond it rejects an empty
                 // pack name such as "builtin:/x.wav". Built-in pack ids are lowercased; switch ids
                 // keep their case.
-                if (builtinSlash > 8) return trimmed.Substring(8, builtinSlash - 8).ToLowerInvariant();
+                if (builtinSlash > 8) return soundRef.Substring(8, builtinSlash - 8).ToLowerInvariant();
             }
-            if (trimmed.StartsWith("switch:", StringComparison.OrdinalIgnoreCase))
+            if (soundRef.StartsWith("switch:", StringComparison.OrdinalIgnoreCase))
             {
-                int switchSlash = trimmed.IndexOf('/');
+                int switchSlash = soundRef.IndexOf('/');
                 // 7 is the length of "switch:". A builtin reference with no slash also reaches
                 // here, fails this test and ends as "custom".
-                if (switchSlash > 7) return trimmed.Substring(7, switchSlash - 7);
+                if (switchSlash > 7) return soundRef.Substring(7, switchSlash - 7);
             }
             return "custom";
         }
@@ -1143,12 +1142,12 @@ namespace FenroRio.Services
             var extraRefsBySwitch = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             // First pass: groups every full "switch:" reference by switch id. Each switch is then
             // prepared with only the references the preset uses.
-            RecordSwitchRef(clone.Global.DefaultDownSound, ref extraRefsBySwitch);
-            RecordSwitchRef(clone.Global.DefaultUpSound, ref extraRefsBySwitch);
+            RecordSwitchRef(clone.Global.DefaultDownSound, extraRefsBySwitch);
+            RecordSwitchRef(clone.Global.DefaultUpSound, extraRefsBySwitch);
             foreach (KeySoundOverride ov in clone.Keys.Values)
             {
-                RecordSwitchRef(ov.Down.Sound, ref extraRefsBySwitch);
-                RecordSwitchRef(ov.Up.Sound, ref extraRefsBySwitch);
+                RecordSwitchRef(ov.Down.Sound, extraRefsBySwitch);
+                RecordSwitchRef(ov.Up.Sound, extraRefsBySwitch);
             }
             var bundledSwitches = new Dictionary<string, PreparedSwitchArchive>(StringComparer.OrdinalIgnoreCase);
             var bundledNames = new List<string>();
@@ -1179,12 +1178,12 @@ namespace FenroRio.Services
 
             // The default down is coerced to "" when its clip cannot be read, so it is written as
             // an empty string rather than null. Other references become null in that case.
-            clone.Global.DefaultDownSound = RewriteSoundRefForExport(clone.Global.DefaultDownSound, srcDir, ref hashToArchivePath, ref archiveFiles, bundledSwitches) ?? "";
-            clone.Global.DefaultUpSound = RewriteSoundRefForExport(clone.Global.DefaultUpSound, srcDir, ref hashToArchivePath, ref archiveFiles, bundledSwitches);
+            clone.Global.DefaultDownSound = RewriteSoundRefForExport(clone.Global.DefaultDownSound, srcDir, hashToArchivePath, archiveFiles, bundledSwitches) ?? "";
+            clone.Global.DefaultUpSound = RewriteSoundRefForExport(clone.Global.DefaultUpSound, srcDir, hashToArchivePath, archiveFiles, bundledSwitches);
             foreach (KeySoundOverride ov in clone.Keys.Values)
             {
-                ov.Down.Sound = RewriteSoundRefForExport(ov.Down.Sound, srcDir, ref hashToArchivePath, ref archiveFiles, bundledSwitches);
-                ov.Up.Sound = RewriteSoundRefForExport(ov.Up.Sound, srcDir, ref hashToArchivePath, ref archiveFiles, bundledSwitches);
+                ov.Down.Sound = RewriteSoundRefForExport(ov.Down.Sound, srcDir, hashToArchivePath, archiveFiles, bundledSwitches);
+                ov.Up.Sound = RewriteSoundRefForExport(ov.Up.Sound, srcDir, hashToArchivePath, archiveFiles, bundledSwitches);
             }
 
             // ZipFile.Open in Create mode fails when the file already exists, so an earlier export
@@ -1207,18 +1206,18 @@ namespace FenroRio.Services
                     using (Stream os = e.Open()) { os.Write(kv.Value, 0, kv.Value.Length); soundCount++; }
                 }
                 // 收录每套随引用的 WAV 文件及其 switch.json
-                foreach (PreparedSwitchArchive added in bundledSwitches.Values)
+                foreach (PreparedSwitchArchive bundled in bundledSwitches.Values)
                 {
                     // Each bundled switch goes under switches/<safe id>/, with its switch.json and
                     // a sounds folder. The import side reads exactly this layout.
-                    string prefix = "switches/" + added.SafeSwitchId + "/";
+                    string prefix = "switches/" + bundled.SafeSwitchId + "/";
                     // switch.json 极轻；逐个 WAV 直接复制
                     var metaEntry = zip.CreateEntry(prefix + "switch.json", CompressionLevel.Optimal);
                     using (StreamWriter w = new StreamWriter(metaEntry.Open(), new UTF8Encoding(false)))
                     {
-                        w.Write(JsonConvert.SerializeObject(added.ArchiveConfig, Formatting.Indented));
+                        w.Write(JsonConvert.SerializeObject(bundled.ArchiveConfig, Formatting.Indented));
                     }
-                    foreach (KeyValuePair<string, byte[]> soundKv in added.WavFilesByName)
+                    foreach (KeyValuePair<string, byte[]> soundKv in bundled.WavFilesByName)
                     {
                         var e = zip.CreateEntry(prefix + "sounds/" + soundKv.Key, CompressionLevel.Optimal);
                         using (Stream os = e.Open()) { os.Write(soundKv.Value, 0, soundKv.Value.Length); soundCount++; }
@@ -1293,7 +1292,7 @@ namespace FenroRio.Services
                 // 先把 ZIP 里隐含的外部随行 switch 收集成暂存（id -> (config, sounds))
                 var pendingSwitches = new Dictionary<string, SwitchPackConfig>(StringComparer.OrdinalIgnoreCase);
                 var pendingSwitchSounds = new Dictionary<string, Dictionary<string, byte[]>>(StringComparer.OrdinalIgnoreCase);
-                long totalSwitchBytes = 0;
+                long totalWavBytes = 0;
 
                 // Limits in bytes: 33,554,432 per WAV, 2,097,152 per switch.json, and 134,217,728
                 // for all WAVs together. These are checked against each entry's declared
@@ -1345,8 +1344,8 @@ namespace FenroRio.Services
                             // four 40 MB clips pass the per-file check, but the fourth takes the
                             // total to 160 MB and aborts the import.
                             if (entry.Length > MaxWavBytes) throw new InvalidDataException("随行轴体音频过大: " + entry.Name);
-                            totalSwitchBytes += entry.Length;
-                            if (totalSwitchBytes > MaxPackageBytes) throw new InvalidDataException("压缩包解压总大小超过 128MB 限制。");
+                            totalWavBytes += entry.Length;
+                            if (totalWavBytes > MaxPackageBytes) throw new InvalidDataException("压缩包解压总大小超过 128MB 限制。");
                             using (MemoryStream pms = new MemoryStream())
                             {
                                 using (Stream es = entry.Open()) { es.CopyTo(pms); }
@@ -1379,8 +1378,8 @@ namespace FenroRio.Services
                     if (rel.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
                     {
                         if (entry.Length > MaxWavBytes) throw new InvalidDataException("音频文件过大: " + entry.Name);
-                        totalSwitchBytes += entry.Length;
-                        if (totalSwitchBytes > MaxPackageBytes) throw new InvalidDataException("预设压缩包解压总大小超过 128MB 限制。");
+                        totalWavBytes += entry.Length;
+                        if (totalWavBytes > MaxPackageBytes) throw new InvalidDataException("预设压缩包解压总大小超过 128MB 限制。");
                         using (MemoryStream ms = new MemoryStream())
                         {
                             using (Stream es = entry.Open()) { es.CopyTo(ms); }
@@ -1407,9 +1406,8 @@ namespace FenroRio.Services
                 {
                     string importedId = kv.Key;
                     SwitchPackConfig sw = kv.Value;
-                    Dictionary<string, byte[]> soundsDict;
                     // A switch.json with no WAVs is still installed, with an empty sound set.
-                    soundsDict = pendingSwitchSounds.TryGetValue(importedId, out Dictionary<string, byte[]> tmpSoundsDict) ? tmpSoundsDict : new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+                    Dictionary<string, byte[]> soundsDict = pendingSwitchSounds.TryGetValue(importedId, out var pendingSounds) ? pendingSounds : new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
                     if (switchLibrary != null)
                     {
@@ -1476,8 +1474,8 @@ namespace FenroRio.Services
             Directory.CreateDirectory(dstSounds);
             foreach (string src in Directory.GetFiles(srcSounds, "*.wav"))
             {
-                string st = Path.Combine(dstSounds, Path.GetFileName(src));
-                if (!File.Exists(st)) File.Copy(src, st);
+                string dst = Path.Combine(dstSounds, Path.GetFileName(src));
+                if (!File.Exists(dst)) File.Copy(src, dst);
             }
         }
 
@@ -1562,10 +1560,10 @@ namespace FenroRio.Services
         /// </summary>
         public PresetConfig CreateNewPreset(string name, string basePresetId = null)
         {
-            PresetConfig baseClone;
-            if (!string.IsNullOrWhiteSpace(basePresetId) && _presets.TryGetValue(basePresetId, out baseClone))
+            PresetConfig basePreset;
+            if (!string.IsNullOrWhiteSpace(basePresetId) && _presets.TryGetValue(basePresetId, out basePreset))
             {
-                return CreateNewPresetFromWorkingCopy(name, baseClone, GetPresetDir(baseClone.Id));
+                return CreateNewPresetFromWorkingCopy(name, basePreset, GetPresetDir(basePreset.Id));
             }
 
             // Custom Ids follow the same shape as imported ones: "custom-", a 14-digit local
@@ -1789,13 +1787,12 @@ namespace FenroRio.Services
         {
             // Blank references become null, leaving that phase without an explicit clip.
             if (string.IsNullOrWhiteSpace(soundRef)) return null;
-            string trimmed = soundRef;
             // Built-in references play from the application's packs and are kept unchanged. Every
             // other reference, switch ones included, is copied into the target as a file.
-            if (trimmed.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase)) return trimmed;
+            if (soundRef.StartsWith("builtin:", StringComparison.OrdinalIgnoreCase)) return soundRef;
             // A reference the library cannot resolve becomes null rather than pointing at a
             // missing file.
-            string src = _soundLibrary.ResolveFilePath(trimmed, sourceSoundDir);
+            string src = _soundLibrary.ResolveFilePath(soundRef, sourceSoundDir);
             if (src == null) return null;
             string fn = Path.GetFileName(src);
             string dst = Path.Combine(targetSoundsDir, fn);
@@ -1809,7 +1806,7 @@ namespace FenroRio.Services
         /// 把方案音源引用改写为"说明性名字"（"sounds/" + SanitizeFileName），供单方案整包 ZIP 导出用。
         /// 已打包的随行轴体引用改写为 ZIP 内的轴体路径；相同内容的音频只收录一次。
         /// </summary>
-        private string RewriteSoundRefForExport(string soundRef, string srcDir, ref Dictionary<string, string> hashToName, ref Dictionary<string, byte[]> archiveFiles, IReadOnlyDictionary<string, PreparedSwitchArchive> preparedSwitches = null)
+        private string RewriteSoundRefForExport(string soundRef, string srcDir, Dictionary<string, string> hashToName, Dictionary<string, byte[]> archiveFiles, IReadOnlyDictionary<string, PreparedSwitchArchive> preparedSwitches = null)
         {
             // Blank references and clips that cannot be read return null. Every reference that is
             // kept points inside the archive.
@@ -1820,17 +1817,17 @@ namespace FenroRio.Services
             // plain WAVs.
             if (trimmed.StartsWith("switch:", StringComparison.OrdinalIgnoreCase) && preparedSwitches != null && preparedSwitches.Count > 0)
             {
-                string r = trimmed.Substring("switch:".Length).Replace('\\', '/');
-                int id = r.IndexOf('/');
-                if (id > 0)
+                string rest = trimmed.Substring("switch:".Length).Replace('\\', '/');
+                int slash = rest.IndexOf('/');
+                if (slash > 0)
                 {
-                    string swId = r.Substring(0, id);
-                    PreparedSwitchArchive added;
-                    if (preparedSwitches.TryGetValue(swId, out added))
+                    string swId = rest.Substring(0, slash);
+                    PreparedSwitchArchive prepared;
+                    if (preparedSwitches.TryGetValue(swId, out prepared))
                     {
                         string rel;
-                        if (added.OriginalRefToFileName.TryGetValue(trimmed, out rel))
-                            return "switch:" + added.SafeSwitchId + "/" + rel;
+                        if (prepared.OriginalRefToFileName.TryGetValue(trimmed, out rel))
+                            return "switch:" + prepared.SafeSwitchId + "/" + rel;
                     }
                 }
             }
@@ -1910,16 +1907,16 @@ namespace FenroRio.Services
             // and the default up adds 78. Each unmuted override adds 2 for its down pack and 1 for
             // its up pack.
             int gWeight = Math.Max(1, 108 - preset.Keys.Count);
-            WeightIn(preset.Global.DefaultDownSound, gWeight * 2, ref counts);
+            WeightIn(preset.Global.DefaultDownSound, gWeight * 2, counts);
             if (preset.Global.EnableKeyUp)
-                WeightIn(preset.Global.DefaultUpSound, gWeight, ref counts);
+                WeightIn(preset.Global.DefaultUpSound, gWeight, counts);
 
             foreach (KeySoundOverride ov in preset.Keys.Values)
             {
                 if (ov.Muted) continue;
-                WeightIn(!string.IsNullOrWhiteSpace(ov.Down.Sound) ? ov.Down.Sound : preset.Global.DefaultDownSound, 2, ref counts);
+                WeightIn(!string.IsNullOrWhiteSpace(ov.Down.Sound) ? ov.Down.Sound : preset.Global.DefaultDownSound, 2, counts);
                 if (preset.Global.EnableKeyUp && !ov.Up.Muted)
-                    WeightIn(!string.IsNullOrWhiteSpace(ov.Up.Sound) ? ov.Up.Sound : preset.Global.DefaultUpSound, 1, ref counts);
+                    WeightIn(!string.IsNullOrWhiteSpace(ov.Up.Sound) ? ov.Up.Sound : preset.Global.DefaultUpSound, 1, counts);
             }
 
             // Highest weight first. Ties are not broken by name.
@@ -1985,7 +1982,7 @@ namespace FenroRio.Services
         /// Adds weight to the pack id ExtractPackId derives. Blank references add nothing, so they
         /// are not counted as "brown".
         /// </summary>
-        private static void WeightIn(string soundRef, int weight, ref Dictionary<string, int> counts)
+        private static void WeightIn(string soundRef, int weight, Dictionary<string, int> counts)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return;
             string pack = ExtractPackId(soundRef);
@@ -1998,14 +1995,13 @@ namespace FenroRio.Services
         /// "switch:abc/sounds/d.wav" is added to the list for "abc". Repeated references are kept,
         /// and references without an id before '/' are skipped.
         /// </summary>
-        private static void RecordSwitchRef(string soundRef, ref Dictionary<string, List<string>> refsBySwitch)
+        private static void RecordSwitchRef(string soundRef, Dictionary<string, List<string>> refsBySwitch)
         {
             if (string.IsNullOrWhiteSpace(soundRef)) return;
             string trimmed = soundRef.Trim();
             if (!trimmed.StartsWith("switch:", StringComparison.OrdinalIgnoreCase)) return;
 
-            int split = 7;
-            string rest = trimmed.Substring(split).Replace('\\', '/');
+            string rest = trimmed.Substring("switch:".Length).Replace('\\', '/');
             int slash = rest.IndexOf('/');
             if (slash <= 0) return;
             string swId = rest.Substring(0, slash);
@@ -2029,17 +2025,16 @@ namespace FenroRio.Services
             if (string.IsNullOrWhiteSpace(soundRef)) return soundRef;
             string trimmed = soundRef.Trim();
             if (!trimmed.StartsWith("switch:", StringComparison.OrdinalIgnoreCase)) return trimmed;
-            int split = 7;
-            string rest = trimmed.Substring(split).Replace('\\', '/');
+            string rest = trimmed.Substring("switch:".Length).Replace('\\', '/');
             int slash = rest.IndexOf('/');
             // References with no id or nothing after the slash are returned as they are.
             if (slash <= 0 || slash >= rest.Length - 1) return trimmed;
             string swId = rest.Substring(0, slash);
-            string relRel = rest.Substring(slash + 1);
-            if (switchIdRemap.TryGetValue(swId, out var remappedId))
+            string relPath = rest.Substring(slash + 1);
+            if (switchIdRemap.TryGetValue(swId, out var remap))
             {
-                string mappedRel = remappedId.Item2.TryGetValue(relRel, out var mr) ? mr : relRel;
-                return "switch:" + remappedId.Item1 + "/" + mappedRel;
+                string mappedRel = remap.Item2.TryGetValue(relPath, out var mr) ? mr : relPath;
+                return "switch:" + remap.Item1 + "/" + mappedRel;
             }
             return trimmed;
         }
