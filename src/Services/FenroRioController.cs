@@ -522,7 +522,7 @@ namespace FenroRio.Services
         {
             // The list of newly unlocked packs is discarded, and StateChanged fires only on
             // success.
-            bool success = Progress.TryUnlockPacks(new[] { packId }, out spentCredits, out var unlocked, out error);
+            bool success = Progress.TryUnlockPacks(new[] { packId }, out spentCredits, out _, out error);
             if (success)
             {
                 StateChanged?.Invoke();
@@ -1014,7 +1014,7 @@ namespace FenroRio.Services
             HasUnsavedChanges = true;
             // Only sound changes can bring in new clips, so pitch, gain and mute edits skip the
             // preload.
-            if (applyDownSound | applyUpSound)
+            if (applyDownSound || applyUpSound)
             {
                 SoundLibrary.PreloadPreset(_activePreset, _activePresetDir);
             }

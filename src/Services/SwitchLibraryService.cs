@@ -641,14 +641,13 @@ namespace FenroRio.Services
                 return null;
             }
 
-            var normalDownNew = RemapSwitchSoundRef(incoming.Sounds.NormalDown);
-            if (normalDownNew == null)
+            var normalDown = RemapSwitchSoundRef(incoming.Sounds.NormalDown);
+            if (normalDown == null)
             {
                 // 兜底：若 NormalDown 未映射，则挑一个可用的 WAV
                 var any = fileNameRemap.Values.FirstOrDefault();
-                normalDownNew = any != null ? ("switch:" + candidateId + "/" + any) : "";
+                normalDown = any != null ? ("switch:" + candidateId + "/" + any) : "";
             }
-            var normalDown = normalDownNew;
             if (string.IsNullOrWhiteSpace(normalDown))
                 throw new InvalidDataException("轴体包内缺少有效的按下主音色 WAV 文件。");
 
