@@ -10,12 +10,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using FenroRio.Audio;
 using FenroRio.Compat;
 using FenroRio.Input;
 using FenroRio.Models;
-using FenroRio.Util;
 
 namespace FenroRio.Services
 {

@@ -4,7 +4,6 @@
  * current user's Run key; without a Windows registry that step fails softly and the choice is
  * still saved.
  */
-using System;
 using System.IO;
 using FenroRio.Models;
 using Newtonsoft.Json;

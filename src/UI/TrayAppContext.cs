@@ -10,7 +10,6 @@
  */
 using FenroRio.Audio;
 using FenroRio.Input;
-using FenroRio.Models;
 using FenroRio.Services;
 using System;
 using System.Collections.Generic;
